@@ -1,0 +1,44 @@
+using System;
+using System.Drawing;
+using System.IO;
+using System.Windows.Forms;
+
+static class Program
+{
+    public const int Version = 11;
+
+    /// Per-user data folder; a staged build in AppDir\app\<version> finds the same one.
+    public static readonly string AppDir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "BrileTra");
+
+    static float dpi;
+
+    [STAThread]
+    static void Main()
+    {
+        // a newer verified staged build was started instead of this one
+        if (Updater.LaunchNewer()) return;
+        Application.EnableVisualStyles();
+        Application.SetCompatibleTextRenderingDefault(false);
+        Application.Run(new KioskForm());
+    }
+
+    /// Timestamped line in AppDir\log.txt; never throws.
+    public static void Log(string msg)
+    {
+        try
+        {
+            Directory.CreateDirectory(AppDir);
+            File.AppendAllText(Path.Combine(AppDir, "log.txt"), DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss ") + msg + Environment.NewLine);
+        }
+        catch { }
+    }
+
+    /// 96-DPI units to pixels at the screen's DPI.
+    public static int S(int units)
+    {
+        if (dpi == 0)
+            try { using (Graphics g = Graphics.FromHwnd(IntPtr.Zero)) dpi = g.DpiX; }
+            catch { dpi = 96; }
+        return (int)Math.Round(units * dpi / 96f);
+    }
+}
