@@ -1,0 +1,89 @@
+using System;
+using System.Collections.Concurrent;
+using System.Linq;
+using System.Reflection;
+using System.Threading;
+using System.Windows.Forms;
+using Microsoft.Web.WebView2.WinForms;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+/// Runs a started kiosk on its own UI thread and reaches into it as the program's parts do.
+static class Kiosk
+{
+    public const string Home = "https://www.lessons-site.example/";
+
+    /// One UI thread for every kiosk, as in the program.
+    static readonly BlockingCollection<Action> jobs = new BlockingCollection<Action>();
+    static Kiosk()
+    {
+        var t = new Thread(() => { foreach (var job in jobs.GetConsumingEnumerable()) job(); }) { IsBackground = true };
+        t.SetApartmentState(ApartmentState.STA);
+        t.Start();
+    }
+
+    public static void Run(Action<KioskForm> body)
+    {
+        Exception error = null;
+        using (var done = new ManualResetEventSlim())
+        {
+            jobs.Add(() =>
+            {
+                KioskForm f = null;
+                try
+                {
+                    f = new KioskForm();
+                    f.Show();
+                    Pump(() => Web(f).CoreWebView2 != null && Web(f).CoreWebView2.Source == Home);
+                    body(f);
+                }
+                catch (Exception ex) { error = ex; }
+                finally { if (f != null && !f.IsDisposed) { Call(f, "Unlock"); f.Dispose(); } done.Set(); }
+            });
+            done.Wait();
+        }
+        if (error != null) throw new Exception(error.Message, error);
+    }
+
+    public static void Pump(Func<bool> done, int ms = 10000)
+    {
+        var until = DateTime.Now.AddMilliseconds(ms);
+        while (!done())
+        {
+            if (DateTime.Now > until) throw new TimeoutException("condition not met");
+            Application.DoEvents(); Thread.Sleep(10);
+        }
+    }
+
+    /// Lets posted work (navigation, BeginInvoke) run.
+    public static void Settle() { for (int i = 0; i < 20; i++) { Application.DoEvents(); Thread.Sleep(5); } }
+
+    public static WebView2 Web(KioskForm f) { return Get<WebView2>(f, "web"); }
+    public static string Notice(KioskForm f) { return Get<Label>(f, "notice").Text; }
+
+    public static T Get<T>(object o, string field)
+    {
+        return (T)o.GetType().GetField(field, BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.Static).GetValue(o);
+    }
+
+    public static object Call(object o, string method, params object[] args)
+    {
+        return o.GetType().GetMethod(method, BindingFlags.NonPublic | BindingFlags.Instance).Invoke(o, args);
+    }
+
+    /// Answers the next modal InputDialog with text, as a teacher typing it would.
+    public static void Answer(string text)
+    {
+        var timer = new System.Windows.Forms.Timer { Interval = 50 };
+        timer.Tick += (s, a) =>
+        {
+            var d = Application.OpenForms.OfType<InputDialog>().FirstOrDefault();
+            if (d == null) return;
+            timer.Dispose();
+            Get<TextBox>(d, "box").Text = text;
+            d.DialogResult = DialogResult.OK;
+        };
+        timer.Start();
+    }
+}
