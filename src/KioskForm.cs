@@ -26,7 +26,7 @@ internal class KioskForm : Form
     const string ExitCodeHash = "REPLACE_WITH_MASTER_EXIT_CODE_HASH";
 
     // Firebase Realtime Database used for live lesson control and presence.
-    const string DbUrl = "https://your-project-id-default-rtdb.europe-west1.firebasedatabase.app";
+    static readonly string DbUrl = Program.Setting("DbUrl", "https://your-project-id-default-rtdb.europe-west1.firebasedatabase.app");
     const string SlidesBase = "https://kiosk-pages.example/kiosk-update/slides/";
     const string RegKey = @"Software\BrileTra";
     const string PolicyKey = @"Software\Microsoft\Windows\CurrentVersion\Policies\System";
@@ -560,7 +560,8 @@ try{var p=HTMLInputElement.prototype.showPicker;if(p)HTMLInputElement.prototype.
     void OnStateJson(string json)
     {
         if (unlocked) return;
-        classState = new JavaScriptSerializer().DeserializeObject(json) as Dictionary<string, object>;
+        // Mono's serializer refuses a bare "null" (no class), which .NET reads as null
+        classState = json == "null" ? null : new JavaScriptSerializer().DeserializeObject(json) as Dictionary<string, object>;
         stateLoaded = everConnected = true;
         ApplyState();
     }

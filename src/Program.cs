@@ -2,6 +2,7 @@ using System;
 using System.Drawing;
 using System.IO;
 using System.Windows.Forms;
+using Microsoft.Win32;
 
 static class Program
 {
@@ -31,6 +32,21 @@ static class Program
             File.AppendAllText(Path.Combine(AppDir, "log.txt"), DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss ") + msg + Environment.NewLine);
         }
         catch { }
+    }
+
+    /// A machine setting from HKLM\Software\BrileTra, or def when it is not set.
+    public static string Setting(string name, string def)
+    {
+        try
+        {
+            using (RegistryKey k = Registry.LocalMachine.OpenSubKey(@"Software\BrileTra"))
+            {
+                string v = k == null ? null : k.GetValue(name) as string;
+                if (!string.IsNullOrEmpty(v)) return v;
+            }
+        }
+        catch { }
+        return def;
     }
 
     /// 96-DPI units to pixels at the screen's DPI.

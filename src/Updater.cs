@@ -11,7 +11,7 @@ using System.Windows.Forms;
 
 static class Updater
 {
-    const string Base = "https://updates.example/kiosk-update";
+    static readonly string Base = Program.Setting("UpdateUrl", "https://updates.example/kiosk-update");
     const string PublicKey = "<RSAKeyValue><Modulus>4Mj8jLbFYToKLmNiA2VQ9/gP6Ooa3BQL366Pm9Rbhbr1wtxYmOxJQRVAPzkcRqiAvGl8W9DLfzdxKTqpMNJHSkqHJxUZ8u4YjNgd1yzzG0ZxOBubJJmObN4qaKDeWlUIEn1Z3N9l4tP2caAClPhph9GUs4HFsTTwUCoTWbAoEHYikO0u9qNmE+g2X8d61W4VdTe3lEoV5pt5kQJyq8Yf17vTzSIxmvYIXCAN412bPxTWJRxM1b8Y4EMgI3yE3iMUJcOjXSF2VB1siZKSRD/xP1JCv5X+FLlLAYIj1/IYNIQ2w/y9WI/GcBCg3vd9cHB7OJGTiEfGta9WuWYC7Jwuv18lPpxypxdioqPKlOxiL5Wi7ju36p4YRuCof7uqA2Vglwa5QB0DNtDiCq9QS3YGy9/Y67TYiRro5d7txKjWSeQqWmb7uR3Aoou+cc5iIP5WQB8tKRkkT6eUApAm8DuLygs7eX9G9m4MhVAxhJrwJdXeKMCxZhpfYdin0ZsUO5/B</Modulus><Exponent>AQAB</Exponent></RSAKeyValue>";
 
     static string Dir { get { return Path.Combine(Program.AppDir, "app"); } }

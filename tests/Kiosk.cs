@@ -1,6 +1,10 @@
 using System;
 using System.Collections.Concurrent;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
+using Microsoft.Win32;
 using System.Reflection;
 using System.Threading;
 using System.Windows.Forms;
@@ -16,15 +20,26 @@ static class Kiosk
 
     /// One UI thread for every kiosk, as in the program.
     static readonly BlockingCollection<Action> jobs = new BlockingCollection<Action>();
+    /// The Firebase stand-in every kiosk of the tests talks to (HKLM DbUrl points at it).
+    public static readonly string DbUrl;
+
     static Kiosk()
     {
+        var probe = new TcpListener(IPAddress.Loopback, 0); probe.Start();
+        int port = ((IPEndPoint)probe.LocalEndpoint).Port; probe.Stop();
+        new FirebaseServer(port);
+        DbUrl = "http://127.0.0.1:" + port;
+        Registry.LocalMachine.CreateSubKey(@"Software\BrileTra").SetValue("DbUrl", DbUrl);
         var t = new Thread(() => { foreach (var job in jobs.GetConsumingEnumerable()) job(); }) { IsBackground = true };
         t.SetApartmentState(ApartmentState.STA);
         t.Start();
     }
 
-    public static void Run(Action<KioskForm> body)
+    public static void Run(Action<KioskForm> body) { Run("", body); }
+
+    public static void Run(string classCode, Action<KioskForm> body)
     {
+        Registry.CurrentUser.CreateSubKey(@"Software\BrileTra").SetValue("ClassCode", classCode);
         Exception error = null;
         using (var done = new ManualResetEventSlim())
         {
@@ -35,7 +50,8 @@ static class Kiosk
                 {
                     f = new KioskForm();
                     f.Show();
-                    Pump(() => Web(f).CoreWebView2 != null && Web(f).CoreWebView2.Source == Home);
+                    // the end of the start; with no class the home page opens
+                    Pump(() => Get<System.Windows.Forms.Timer>(f, "updateTimer").Enabled && (classCode != "" || Web(f).CoreWebView2.Source == Home));
                     body(f);
                 }
                 catch (Exception ex) { error = ex; }
@@ -61,6 +77,23 @@ static class Kiosk
 
     public static WebView2 Web(KioskForm f) { return Get<WebView2>(f, "web"); }
     public static string Notice(KioskForm f) { return Get<Label>(f, "notice").Text; }
+
+    public static string LockText(KioskForm f) { return Get<Label>(f, "lockText").Text; }
+    public static bool Locked(KioskForm f) { return Get<Panel>(f, "lockPanel").Visible; }
+
+    /// A teacher's call to the class database.
+    public static string Db(string method, string path, string json = null)
+    {
+        using (var w = new WebClient { Encoding = Encoding.UTF8 })
+            return method == "GET" ? w.DownloadString(DbUrl + path + ".json") : w.UploadString(DbUrl + path + ".json", method, json ?? "");
+    }
+
+    public static long Now() { return (long)(DateTime.UtcNow - new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc)).TotalMilliseconds; }
+
+    public static void Set(object o, string field, object value)
+    {
+        o.GetType().GetField(field, BindingFlags.NonPublic | BindingFlags.Instance).SetValue(o, value);
+    }
 
     public static T Get<T>(object o, string field)
     {
