@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Concurrent;
+using System.Collections.Generic;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
@@ -23,16 +24,54 @@ static class Kiosk
     /// The Firebase stand-in every kiosk of the tests talks to (HKLM DbUrl points at it).
     public static readonly string DbUrl;
 
-    static Kiosk()
+    /// The update site's static files, and the paths asked of it.
+    public static readonly Dictionary<string, byte[]> Files = new Dictionary<string, byte[]>();
+    public static readonly List<string> Asked = new List<string>();
+
+    static int FreePort()
     {
         var probe = new TcpListener(IPAddress.Loopback, 0); probe.Start();
         int port = ((IPEndPoint)probe.LocalEndpoint).Port; probe.Stop();
+        return port;
+    }
+
+    /// Before the kiosk's or Updater's settings are first read.
+    static Kiosk()
+    {
+        int port = FreePort();
         new FirebaseServer(port);
         DbUrl = "http://127.0.0.1:" + port;
-        Registry.LocalMachine.CreateSubKey(@"Software\BrileTra").SetValue("DbUrl", DbUrl);
+        var site = new HttpListener();
+        site.Prefixes.Add("http://127.0.0.1:" + FreePort() + "/");
+        site.Start();
+        new Thread(() => { while (true) Serve(site.GetContext()); }) { IsBackground = true }.Start();
+        var key = Registry.LocalMachine.CreateSubKey(@"Software\BrileTra");
+        key.SetValue("DbUrl", DbUrl);
+        key.SetValue("UpdateUrl", site.Prefixes.First().TrimEnd('/'));
         var t = new Thread(() => { foreach (var job in jobs.GetConsumingEnumerable()) job(); }) { IsBackground = true };
         t.SetApartmentState(ApartmentState.STA);
         t.Start();
+    }
+
+    static void Serve(HttpListenerContext c)
+    {
+        byte[] b;
+        lock (Files)
+        {
+            Asked.Add(c.Request.Url.AbsolutePath);
+            Files.TryGetValue(c.Request.Url.AbsolutePath, out b);
+        }
+        if (b == null) c.Response.StatusCode = 404; else c.Response.OutputStream.Write(b, 0, b.Length);
+        c.Response.Close();
+    }
+
+    public static void Site(Dictionary<string, byte[]> files)
+    {
+        lock (Files)
+        {
+            Files.Clear(); Asked.Clear();
+            foreach (var kv in files) Files[kv.Key] = kv.Value;
+        }
     }
 
     public static void Run(Action<KioskForm> body) { Run("", body); }
