@@ -49,7 +49,6 @@ namespace Microsoft.Web.WebView2.Core
     public class CoreWebView2NavigationCompletedEventArgs : EventArgs
     {
         internal CoreWebView2NavigationCompletedEventArgs() { }
-        public bool IsSuccess { get { return true; } }
     }
 
     public class CoreWebView2NewWindowRequestedEventArgs : EventArgs
@@ -67,8 +66,7 @@ namespace Microsoft.Web.WebView2.Core
 
     public class CoreWebView2LaunchingExternalUriSchemeEventArgs : EventArgs
     {
-        internal CoreWebView2LaunchingExternalUriSchemeEventArgs(string uri) { Uri = uri; }
-        public string Uri { get; }
+        internal CoreWebView2LaunchingExternalUriSchemeEventArgs() { }
         public bool Cancel { get; set; }
     }
 
@@ -115,8 +113,7 @@ namespace Microsoft.Web.WebView2.Core
         {
             if (download)
             {
-                var d = new CoreWebView2DownloadStartingEventArgs();
-                DownloadStarting?.Invoke(this, d);
+                DownloadStarting?.Invoke(this, new CoreWebView2DownloadStartingEventArgs());
             }
             else if (newWindow) NewWindowRequested?.Invoke(this, new CoreWebView2NewWindowRequestedEventArgs(uri));
             else Load(uri, 0);
@@ -141,7 +138,7 @@ namespace Microsoft.Web.WebView2.Core
             Uri u;
             if (Uri.TryCreate(uri, UriKind.Absolute, out u) && Array.IndexOf(WebSchemes, u.Scheme) < 0)
             {
-                LaunchingExternalUriScheme?.Invoke(this, new CoreWebView2LaunchingExternalUriSchemeEventArgs(uri));
+                LaunchingExternalUriScheme?.Invoke(this, new CoreWebView2LaunchingExternalUriSchemeEventArgs());
                 return;
             }
             if (mode == 0)
