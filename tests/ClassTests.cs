@@ -112,6 +112,19 @@ public class ClassTests
     }
 
     [Fact]
+    public void SavedFreeModeKeepsTheKioskHiddenWhenItStartsOffline()
+    {
+        Kiosk.Run("110", f => Kiosk.Call(f, "SaveFree", true));
+        Kiosk.Offline(() => Kiosk.Run("110", f =>
+        {
+            Kiosk.Settle();
+            Assert.False(Kiosk.Get<bool>(f, "stateLoaded"));
+            Assert.False(f.Visible);
+            Kiosk.Call(f, "SaveFree", false);
+        }));
+    }
+
+    [Fact]
     public void PinnedPageRefusesOtherPagesAndSlidesShowTheLesson()
     {
         const string book = "https://kiosk-pages.example/book/";

@@ -23,6 +23,8 @@ static class Kiosk
     static readonly BlockingCollection<Action> jobs = new BlockingCollection<Action>();
     /// The Firebase stand-in every kiosk of the tests talks to (HKLM DbUrl points at it).
     public static readonly string DbUrl;
+    static FirebaseServer db;
+    static readonly int dbPort;
 
     /// The update site's static files, and the paths asked of it.
     public static readonly Dictionary<string, byte[]> Files = new Dictionary<string, byte[]>();
@@ -38,9 +40,9 @@ static class Kiosk
     /// Before the kiosk's or Updater's settings are first read.
     static Kiosk()
     {
-        int port = FreePort();
-        new FirebaseServer(port);
-        DbUrl = "http://127.0.0.1:" + port;
+        dbPort = FreePort();
+        db = new FirebaseServer(dbPort);
+        DbUrl = "http://127.0.0.1:" + dbPort;
         var site = new HttpListener();
         site.Prefixes.Add("http://127.0.0.1:" + FreePort() + "/");
         site.Start();
@@ -125,6 +127,14 @@ static class Kiosk
     {
         using (var w = new WebClient { Encoding = Encoding.UTF8 })
             return method == "GET" ? w.DownloadString(DbUrl + path + ".json") : w.UploadString(DbUrl + path + ".json", method, json ?? "");
+    }
+
+    /// Runs body while the class database is down; it comes back empty.
+    public static void Offline(Action body)
+    {
+        db.Stop();
+        try { body(); }
+        finally { db = new FirebaseServer(dbPort); }
     }
 
     public static long Now() { return (long)(DateTime.UtcNow - new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc)).TotalMilliseconds; }

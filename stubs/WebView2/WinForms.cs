@@ -1,6 +1,8 @@
 // Stand-in for the WebView2 WinForms control (see Core.cs). It paints the address and title of
 // the page, and its address box stands for the page's own links: Enter follows a link to the
 // typed URL, Shift+Enter is the page opening it in a new window, Ctrl+Enter a download link.
+// Like the real control, EnsureCoreWebView2Async completes later from the message loop, after
+// the window is up.
 using System;
 using System.Drawing;
 using System.Threading.Tasks;
@@ -29,14 +31,14 @@ namespace Microsoft.Web.WebView2.WinForms
         public bool CanGoBack { get { return CoreWebView2 != null && CoreWebView2.CanGoBack; } }
         public bool CanGoForward { get { return CoreWebView2 != null && CoreWebView2.CanGoForward; } }
 
-        public Task EnsureCoreWebView2Async(CoreWebView2Environment environment = null)
+        public async Task EnsureCoreWebView2Async(CoreWebView2Environment environment = null)
         {
+            await Task.Yield();
             if (CoreWebView2 == null)
             {
                 CoreWebView2 = new CoreWebView2();
                 CoreWebView2.Changed += () => { address.Text = CoreWebView2.Source; Invalidate(); };
             }
-            return Task.CompletedTask;
         }
 
         public void GoBack() { if (CanGoBack) CoreWebView2.Step(-1); }
