@@ -94,7 +94,7 @@ try{var p=HTMLInputElement.prototype.showPicker;if(p)HTMLInputElement.prototype.
     bool mutedWeb;
     string lessonDeck = "";
     bool pinApplying;
-    bool pinFree;
+    bool pinFree, appliedFree;
     bool freeMode;
     long freeCacheUntil;
     int lessonSlide, lessonTotal;
@@ -868,9 +868,9 @@ try{var p=HTMLInputElement.prototype.showPicker;if(p)HTMLInputElement.prototype.
                 appliedPage = -1;
                 Go(pinUrl);
             }
-            else if (pinPage >= 0 && (pinPage != appliedPage || !pinFree))
+            else if (pinPage >= 0 && (pinPage != appliedPage || !pinFree || !appliedFree))
             {
-                // the teacher turned a page (or freed it / re-pinned free): drive the already-loaded book.
+                // the teacher turned or freed the page, or it stays locked: drive the already-loaded book.
                 ApplyPinPage();
             }
             return;
@@ -908,9 +908,9 @@ try{var p=HTMLInputElement.prototype.showPicker;if(p)HTMLInputElement.prototype.
                 + "function c(){for(var i=0;i<P.length;i++)if(P[i].classList.contains('on'))return i;return 0}"
                 + "t=Math.min(t,P.length-1);for(var g=0;g<400&&c()!==t;g++)(c()<t?nx:pv).click();return 1;})("
                 + pg + "," + (f ? "true" : "false") + "," + (pageChanged ? "true" : "false") + ")");
-            // appliedPage is set only when the book API or page buttons were found, so an unloaded
-            // page is retried on the next state tick.
-            if (status == "1") appliedPage = pg;   // mark drivable only once the book is ready
+            // appliedPage and appliedFree are set only when the book API or page buttons were found,
+            // so an unloaded page is retried on the next state tick.
+            if (status == "1") { appliedPage = pg; appliedFree = f; }   // mark drivable only once the book is ready
         }
         catch { }
         finally { pinApplying = false; }
