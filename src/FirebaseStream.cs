@@ -41,7 +41,7 @@ class FirebaseStream
                 req.AllowAutoRedirect = true;
                 req.Timeout = 20000;
                 req.ReadWriteTimeout = 75000;
-                req.UserAgent = "BrileTra/" + 11;
+                req.UserAgent = "BrileTra/" + Program.Version;
                 // Kept so Stop can abort a request blocked in GetResponse or ReadLine from another
                 // thread.
                 current = req;

@@ -103,7 +103,7 @@ class AdminDialog : SmallDialog
     Choice choice = Choice.Cancel;
     readonly TextBox box = new TextBox();
 
-    AdminDialog(string currentClass) : base("הגדרות מורה · גרסה " + 11, 420, 230, 60)
+    AdminDialog(string currentClass) : base("הגדרות מורה · גרסה " + Program.Version, 420, 230, 60)
     {
         var lbl = new Label { Text = "קוד כיתה (ריק = בלי שליטת מורה):", AutoSize = true, Location = new Point(Program.S(20), Program.S(18)) };
         box.Text = currentClass; box.Bounds = R(20, 52, 200, 36);

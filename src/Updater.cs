@@ -76,10 +76,10 @@ static class Updater
         try
         {
             // The restart counter is only read when a newer staged version exists.
-            var exe = FindStaged(11); if (exe == null) return false;
+            var exe = FindStaged(Program.Version); if (exe == null) return false;
             int fails = 0;
             if (File.Exists(FailsFile)) int.TryParse(File.ReadAllText(FailsFile).Trim(), out fails);
-            if (fails >= 3) { Program.Log("update: new version failed to start 3 times, using " + 11); return false; }
+            if (fails >= 3) { Program.Log("update: new version failed to start 3 times, using " + Program.Version); return false; }
             // The count is bumped before launching. Only MarkStartedOk clears it, so a build that
             // never reaches that call fails 3 times and is then skipped.
             File.WriteAllText(FailsFile, (fails + 1).ToString());
@@ -98,7 +98,7 @@ static class Updater
     static byte[] Download(string url)
     {
         var req = (HttpWebRequest)WebRequest.Create(url);
-        req.Timeout = 60000; req.ReadWriteTimeout = 60000; req.UserAgent = "BrileTra/" + 11;
+        req.Timeout = 60000; req.ReadWriteTimeout = 60000; req.UserAgent = "BrileTra/" + Program.Version;
         using (var resp = req.GetResponse())
         using (var s = resp.GetResponseStream())
         using (var ms = new MemoryStream()) { s.CopyTo(ms); return ms.ToArray(); }
