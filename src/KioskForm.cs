@@ -103,10 +103,8 @@ try{var p=HTMLInputElement.prototype.showPicker;if(p)HTMLInputElement.prototype.
 
     public KioskForm()
     {
-        int myProcessId;
         using (var me = Process.GetCurrentProcess())
-            myProcessId = me.Id;
-        myPid = myProcessId;
+            myPid = me.Id;
         machineId = MachineId();
 
         web = new WebView2();
@@ -844,8 +842,7 @@ try{var p=HTMLInputElement.prototype.showPicker;if(p)HTMLInputElement.prototype.
             lessonMode = Regex.IsMatch(deck, @"^[\w-]+$") ? "slides" : "";
             pinUrl = "";
 
-            string title = Str(L, "title");
-            lessonTitle = title; lessonSlide = sl; lessonTotal = n; lessonDeck = deck;
+            lessonTitle = Str(L, "title"); lessonSlide = sl; lessonTotal = n; lessonDeck = deck;
             if (lessonMode == "slides")
             {
                 ShowSlide(deck, sl, n);
