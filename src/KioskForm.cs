@@ -829,35 +829,35 @@ try{var p=HTMLInputElement.prototype.showPicker;if(p)HTMLInputElement.prototype.
         else msgBar.Visible = false;
     }
 
-    void HandleLesson(Dictionary<string, object> L)
+    void HandleLesson(Dictionary<string, object> lesson)
     {
-        string mode = Str(L, "mode");
+        string mode = Str(lesson, "mode");
         if (mode == "slides")
         {
-            string deck = Str(L, "deck");
-            int sl = (int)GetLong(L, "slide", 1);
-            int n = (int)GetLong(L, "n", 1);
+            string deck = Str(lesson, "deck");
+            int sl = (int)GetLong(lesson, "slide", 1);
+            int n = (int)GetLong(lesson, "n", 1);
             // A deck name outside [\w-] is not shown as slides, which keeps it safe to put into
             // the slides URL fragment.
             lessonMode = Regex.IsMatch(deck, @"^[\w-]+$") ? "slides" : "";
             pinUrl = "";
 
-            lessonTitle = Str(L, "title"); lessonSlide = sl; lessonTotal = n; lessonDeck = deck;
+            lessonTitle = Str(lesson, "title"); lessonSlide = sl; lessonTotal = n; lessonDeck = deck;
             if (lessonMode == "slides")
             {
                 ShowSlide(deck, sl, n);
                 return;
             }
         }
-        else if (mode == "page" && IsAllowed(Str(L, "url")))
+        else if (mode == "page" && IsAllowed(Str(lesson, "url")))
         {
             // The key includes the pin timestamp, so pinning the same URL again navigates afresh
             // even if it is already open.
-            string key = "page|" + Str(L, "url") + "|" + GetLong(L, "ts", 0);
+            string key = "page|" + Str(lesson, "url") + "|" + GetLong(lesson, "ts", 0);
             lessonMode = "page";
-            pinUrl = Str(L, "url");
-            pinPage = (int)GetLong(L, "pg", -1);
-            { object f; pinFree = L.TryGetValue("free", out f) && f is bool && (bool)f; }
+            pinUrl = Str(lesson, "url");
+            pinPage = (int)GetLong(lesson, "pg", -1);
+            { object f; pinFree = lesson.TryGetValue("free", out f) && f is bool && (bool)f; }
             if (key != lessonKey)
             {
                 // newly pinned page: navigate, the book is driven once it has loaded
