@@ -416,7 +416,7 @@ try{var p=HTMLInputElement.prototype.showPicker;if(p)HTMLInputElement.prototype.
             WebView2 w = new WebView2 { Dock = DockStyle.Fill, Visible = false };
             Controls.Add(w);
             // Sent to the back so the top bar and the message bar stay above it when it is shown.
-            w.SendToBack();   // lesson bar/top-bar layers must stay above it
+            w.SendToBack();
 
             await w.EnsureCoreWebView2Async(env);
             var slideS = w.CoreWebView2.Settings;
@@ -511,7 +511,7 @@ try{var p=HTMLInputElement.prototype.showPicker;if(p)HTMLInputElement.prototype.
 
         // With an empty class code there is no teacher control: the kiosk stays unlocked and only
         // the whitelist applies.
-        if (classCode == "") { SetLocked(false, ""); return; }   // standalone build: no teacher control
+        if (classCode == "") { SetLocked(false, ""); return; }
 
         SetLocked(true, "מתחבר לכיתה…");
         FirebaseStream s = null;
@@ -585,7 +585,7 @@ try{var p=HTMLInputElement.prototype.showPicker;if(p)HTMLInputElement.prototype.
         object o;
         // A per-PC override is a bool keyed by machineId and wins over "open" and "until", also in
         // the other direction: true opens this PC while the class is closed.
-        if (ov != null && ov.TryGetValue(machineId, out o) && o is bool) return (bool)o;   // per-PC override wins
+        if (ov != null && ov.TryGetValue(machineId, out o) && o is bool) return (bool)o;
         bool open = classState != null && classState.TryGetValue("open", out o) && o is bool && (bool)o;
         long until = GetLong(classState, "until", 0);
         // An "until" of 0 or less means open with no end time; otherwise the class closes once
@@ -641,7 +641,7 @@ try{var p=HTMLInputElement.prototype.showPicker;if(p)HTMLInputElement.prototype.
                 // The cached expiry is rejected when it is already past, more than one day plus a
                 // minute in the future, or when its signature does not match this machine and
                 // class code.
-                if (until <= now || until > now + FreeOfflineMs + 60000 || parts[1] != FreeSig(until)) return 0;  // expired, future or tampered
+                if (until <= now || until > now + FreeOfflineMs + 60000 || parts[1] != FreeSig(until)) return 0;
                 freeCacheUntil = until;
                 return until;
             }
@@ -732,7 +732,7 @@ try{var p=HTMLInputElement.prototype.showPicker;if(p)HTMLInputElement.prototype.
         {
             // A manual update command forces the restart even during a lesson, unlike a timed
             // update check.
-            updateForced = true;      // manual command: restart as soon as code arrives, lesson or not
+            updateForced = true;
             CheckUpdate();
         }
 
@@ -876,7 +876,7 @@ try{var p=HTMLInputElement.prototype.showPicker;if(p)HTMLInputElement.prototype.
         {
             // The hidden slide deck goes to about:blank so media in it stops when the lesson ends.
             if (lessonMode == "slides" && lessonWeb != null && lessonWeb.CoreWebView2 != null)
-                lessonWeb.CoreWebView2.Navigate("about:blank");   // stop the hidden deck when the lesson ends
+                lessonWeb.CoreWebView2.Navigate("about:blank");
             if (lessonMode == "page" && web.CoreWebView2 != null)
                 web.CoreWebView2.ExecuteScriptAsync("window.BrabedexBook&&BrabedexBook.lock(false)");
             lessonMode = pinUrl = shownSlide = "";
@@ -907,7 +907,7 @@ try{var p=HTMLInputElement.prototype.showPicker;if(p)HTMLInputElement.prototype.
                 + pg + "," + (f ? "true" : "false") + "," + (pageChanged ? "true" : "false") + ")");
             // appliedPage and appliedFree are set only when the book API or page buttons were found,
             // so an unloaded page is retried on the next state tick.
-            if (status == "1") { appliedPage = pg; appliedFree = f; }   // mark drivable only once the book is ready
+            if (status == "1") { appliedPage = pg; appliedFree = f; }
         }
         catch { }
         finally { pinApplying = false; }
@@ -939,7 +939,7 @@ try{var p=HTMLInputElement.prototype.showPicker;if(p)HTMLInputElement.prototype.
         string p = Uri.UnescapeDataString(u.AbsolutePath);
         // Removing 10 characters ("index.html") keeps the slash, so /a/index.html, /a/ and /a all
         // become /a after TrimEnd.
-        if (p.EndsWith("/index.html")) p = p.Substring(0, p.Length - 10);   // folder == folder/index.html == folder/
+        if (p.EndsWith("/index.html")) p = p.Substring(0, p.Length - 10);
         return h + (p.TrimEnd('/')).ToLowerInvariant();
     }
 
@@ -1180,7 +1180,6 @@ try{var p=HTMLInputElement.prototype.showPicker;if(p)HTMLInputElement.prototype.
     {
         Uri u;
         if (!Uri.TryCreate(url, UriKind.Absolute, out u)) return false;
-        // blob: URLs are allowed when the page that created them is
         if (u.Scheme == "about") return u.AbsoluteUri == "about:blank";
         // A blob URL is judged by the URL after "blob:", so it passes only if its creator's origin
         // is allowed.
@@ -1223,7 +1222,7 @@ try{var p=HTMLInputElement.prototype.showPicker;if(p)HTMLInputElement.prototype.
         if (unlocked) return;
 
         // The message is hidden at its end time even if no new state arrives to clear it.
-        if (msgBar.Visible && DateTime.Now > msgUntil) msgBar.Visible = false;   // fallback if Firebase is gone
+        if (msgBar.Visible && DateTime.Now > msgUntil) msgBar.Visible = false;
 
         // close Task Manager if it appears
         foreach (Process p in Process.GetProcessesByName("Taskmgr"))
@@ -1246,7 +1245,7 @@ try{var p=HTMLInputElement.prototype.showPicker;if(p)HTMLInputElement.prototype.
         if (web.CoreWebView2 != null && pid == web.CoreWebView2.BrowserProcessId) return;  // WebView2 browser process
         // No foreground window happens on secure screens such as Ctrl+Alt+Del; focus is not forced
         // there, only modifier state is reset.
-        if (fg == IntPtr.Zero) { KeyboardBlocker.ResetModifiers(); return; }    // desktop/secure screens
+        if (fg == IntPtr.Zero) { KeyboardBlocker.ResetModifiers(); return; }
 
         if (WindowState != FormWindowState.Normal) WindowState = FormWindowState.Normal;
         if (Bounds != Screen.PrimaryScreen.Bounds) Bounds = Screen.PrimaryScreen.Bounds;
@@ -1329,7 +1328,7 @@ try{var p=HTMLInputElement.prototype.showPicker;if(p)HTMLInputElement.prototype.
         code = code.Trim();
         // Three codes are accepted: the fixed master code, an installer-set code in HKLM, and a
         // per-class code from the live state when the class sets one.
-        bool ok = MasterHash(code) == ExitCodeHash || LocalExitOk(code)   // fixed or locally-set code
+        bool ok = MasterHash(code) == ExitCodeHash || LocalExitOk(code)
                || (classExitHash != "" && ClassExitHash(code) == classExitHash);
         if (!ok)
         {
@@ -1443,8 +1442,6 @@ try{var p=HTMLInputElement.prototype.showPicker;if(p)HTMLInputElement.prototype.
         // Write with the qualified right only; default subkey rights lack SetValue permission
         try
         {
-            // Opening with an explicit QueryValues | SetValue right is needed to write the policy
-            // value.
             using (RegistryKey k = Registry.CurrentUser.OpenSubKey(PolicyKey,
                   RegistryKeyPermissionCheck.ReadWriteSubTree,
                   System.Security.AccessControl.RegistryRights.QueryValues | System.Security.AccessControl.RegistryRights.SetValue))
@@ -1480,7 +1477,7 @@ try{var p=HTMLInputElement.prototype.showPicker;if(p)HTMLInputElement.prototype.
         // cancelled.
         if (!unlocked && !restarting && !shuttingDown)
         {
-            e.Cancel = true;          // Alt+F4 / close attempts are ignored
+            e.Cancel = true;
             return;
         }
         guardTimer.Stop();
