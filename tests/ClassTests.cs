@@ -163,7 +163,7 @@ public class ClassTests
             Kiosk.Call(f, "SetName", "Dana");
             Kiosk.Pump(() => Kiosk.Db("GET", path).Contains("\"s\":\"Dana\""));
             var p = (Dictionary<string, object>)new JavaScriptSerializer().DeserializeObject(Kiosk.Db("GET", path));
-            Assert.Equal(11, p["v"]);
+            Assert.Equal(Program.Version, p["v"]);
             Assert.Equal(Environment.MachineName, p["n"]);
             Assert.True(Math.Abs(Convert.ToInt64(p["ts"]) - Kiosk.Now()) < 60000);
         });

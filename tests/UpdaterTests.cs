@@ -36,7 +36,7 @@ public class UpdaterTests
     {
         Site(new Dictionary<string, byte[]> {
             { "/version.json", Manifest(12, "BrileTra12.exe", Exe) }, { "/version.sig", ForgedSig() }, { "/BrileTra12.exe", Exe } });
-        Assert.False(Updater.CheckAndStage(11));
+        Assert.False(Updater.CheckAndStage(Program.Version));
         Assert.Contains("/version.sig", Kiosk.Asked);
         Assert.DoesNotContain("/BrileTra12.exe", Kiosk.Asked);
         Assert.False(Directory.Exists(Path.Combine(App, "12")));
@@ -46,7 +46,7 @@ public class UpdaterTests
     public void DownloadErrorLeavesNothingStaged()
     {
         Site(new Dictionary<string, byte[]> { { "/version.json", Manifest(12, "BrileTra12.exe", Exe) } });
-        Assert.Throws<WebException>(() => Updater.CheckAndStage(11));
+        Assert.Throws<WebException>(() => Updater.CheckAndStage(Program.Version));
         Assert.False(Directory.Exists(App) && Directory.GetFileSystemEntries(App).Length > 0);
     }
 
@@ -63,7 +63,7 @@ public class UpdaterTests
             File.WriteAllBytes(Path.Combine(d, "version.json"), Manifest(v, "BrileTra.exe", v == 14 ? new byte[] { 1 } : Exe));
             if (v != 12) File.WriteAllBytes(Path.Combine(d, "version.sig"), ForgedSig());
         }
-        Assert.Null(Updater.FindStaged(11));
+        Assert.Null(Updater.FindStaged(Program.Version));
         Assert.False(Updater.LaunchNewer());
         Assert.False(File.Exists(Path.Combine(App, "launch-fails.txt")));
     }
